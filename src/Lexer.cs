@@ -210,11 +210,11 @@ namespace Oblelin.Parser
 		private int GetTokenSize(int nTokenIndex, int nOffs)
 		{	// size of the token at nOffs, -1 when it does not match
 			Token tok = m_pTokens[nTokenIndex];
-			if (tok == null || nOffs > GetTextLength())
+			if (tok == null)
 				return -1;
 			if (tok.GetEType() == ETokenType._EOF_TOK)
 				return nOffs == GetTextLength() ? 0 : -1;
-			if (tok.GetEType() != ETokenType._EXPR_TOK || nOffs == GetTextLength())
+			if (tok.GetEType() != ETokenType._EXPR_TOK || nOffs >= GetTextLength())
 				return -1;				// _ERR_TOK and _TEXT_TOK are not searched
 
 			long nKey = (long)nOffs * m_pTokens.Length + nTokenIndex;
