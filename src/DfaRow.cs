@@ -85,7 +85,7 @@ namespace Oblelin.Parser
 		{	// returns the pointer on Cell with Token which ETokenType==_EXPR_TOK && nTokenIndex==nTokenIndex
 			// If Cell not found - returns NULL
 			DfaCell pCell = null;
-			if( nTokenIndex>=0 && nTokenIndex<GetActiveTokenSetCount() )
+			if( nTokenIndex>=0 && nTokenIndex<m_nGrammarTokenCount )
 			{	// Check duplicated types in the dfa_row
 				for(int i=0;i<GetActiveTokenSetCount();i++)
 				{	// Look through dfa_row
