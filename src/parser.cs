@@ -65,14 +65,14 @@ namespace Oblelin.Parser
 		const int DFA_INFO_ARR_SIZE_INCREMENT = 10000;
 		
 		private DfaInfo[] m_pDfaInfoArr;
-		private int m_bMaxBufSize;
+		private int m_nMaxBufSize;
 		private int m_nCount;
 		
 		public DfaInfoArray()
 		{
 			m_pDfaInfoArr = new DfaInfo[INITIAL_DFA_INFO_ARR_SIZE];
-			m_bMaxBufSize = INITIAL_DFA_INFO_ARR_SIZE;
-            for(int i=0;i<m_bMaxBufSize;++i)
+			m_nMaxBufSize = INITIAL_DFA_INFO_ARR_SIZE;
+            for(int i=0;i<m_nMaxBufSize;++i)
                 m_pDfaInfoArr[i] = new DfaInfo();
 			m_nCount = 0;
 		}
@@ -80,7 +80,7 @@ namespace Oblelin.Parser
 		public DfaInfoArray(DfaInfoArray arr)
 		{
 			m_pDfaInfoArr = null;
-			m_bMaxBufSize = 0;
+			m_nMaxBufSize = 0;
 			m_nCount = 0;
 			Copy(arr);
 		}
@@ -105,12 +105,12 @@ namespace Oblelin.Parser
 			
 			if(m_pDfaInfoArr!=null)
 			{
-				if(m_bMaxBufSize<nSize)
+				if(m_nMaxBufSize<nSize)
 				{
 					DfaInfo[] pArr = new DfaInfo[nSize];
 					for(int i=0;i<nSize; ++i)
 					{
-						pArr[i] = (i<m_bMaxBufSize) ? new DfaInfo(m_pDfaInfoArr[i]) : new DfaInfo();
+						pArr[i] = (i<m_nMaxBufSize) ? new DfaInfo(m_pDfaInfoArr[i]) : new DfaInfo();
 					}
 					m_pDfaInfoArr = pArr;
 				}
@@ -121,14 +121,14 @@ namespace Oblelin.Parser
 				for(int i=0;i<nSize;++i)
 					m_pDfaInfoArr[i] = new DfaInfo();
 			}
-			m_bMaxBufSize = nSize;
+			m_nMaxBufSize = nSize;
 		}
 		
 		
 		public void Add(DfaInfo di)
 		{	// add data to the atay
-			if(m_bMaxBufSize<=m_nCount)
-				SetMaxSize(m_bMaxBufSize+DFA_INFO_ARR_SIZE_INCREMENT);       // Increase array if defult size is not enough
+			if(m_nMaxBufSize<=m_nCount)
+				SetMaxSize(m_nMaxBufSize+DFA_INFO_ARR_SIZE_INCREMENT);       // Increase array if defult size is not enough
 			m_pDfaInfoArr[m_nCount++] = di;
 		}
 		
@@ -150,8 +150,8 @@ namespace Oblelin.Parser
 			m_nCount = source.m_nCount;
 			if(m_nCount>0)
 			{
-				SetMaxSize(source.m_bMaxBufSize);
-				for(int i=0;i<m_bMaxBufSize;++i)
+				SetMaxSize(source.m_nMaxBufSize);
+				for(int i=0;i<m_nMaxBufSize;++i)
 					m_pDfaInfoArr[i].Copy(source.m_pDfaInfoArr[i]);
 			}
 		}
