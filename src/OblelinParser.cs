@@ -182,8 +182,8 @@ namespace Oblelin.Parser
 			{
 				pCell = null;
 				pRow = pStack.Top().pRow;
-				int anTextFlag = pRow.GetTextTokenCellIndex();
-				bool bText = anTextFlag > -1;
+				int nTextFlag = pRow.GetTextTokenCellIndex();
+				bool bText = nTextFlag > -1;
 				
 				// check if lookahead cache has tokens to fetch
 				if (nCacheIndex < m_pCache.GetCount())
@@ -232,7 +232,7 @@ namespace Oblelin.Parser
 							// enable token cache in lexer
 							m_pLexer.EnableTokenCache(true);
 							
-							bool bCanterminate = CalculateValidTokenCellSequence(pStack, pRow);
+							bool bCanTerminate = CalculateValidTokenCellSequence(pStack, pRow);
 
 							// disable token cache in lexer
 							m_pLexer.EnableTokenCache(false);
@@ -243,15 +243,15 @@ namespace Oblelin.Parser
 								return bRetVal;
 							}
 
-							if (!bCanterminate)
+							if (!bCanTerminate)
 							{
 								//
 								// if token is not verified search for incomplete TextToken
 								//
 								if (bText)
 								{
-									bCanterminate = SearchForTextTokens(pStack, pRow);
-									if (!bCanterminate)
+									bCanTerminate = SearchForTextTokens(pStack, pRow);
+									if (!bCanTerminate)
 									{
 										// stop parsing
 										ei.errorType = TErrorInfo.ErrType.INCOMPLETE_TOKEN;
@@ -266,7 +266,7 @@ namespace Oblelin.Parser
 								}
 							}
 				
-							if (!bCanterminate)
+							if (!bCanTerminate)
 							{
 								// stop parsing
 								ei.errorType = TErrorInfo.ErrType.CONFLICTING_TOKENS;
@@ -906,10 +906,10 @@ namespace Oblelin.Parser
 
 			// token else branch with CONFLICT call
 			int nTextFlag = pStack.Top().pRow.GetTextTokenCellIndex();
-			DfaCell Conflict = 0 <= nTextFlag ?
+			DfaCell pConflictCell = 0 <= nTextFlag ?
 				pStack.Top().pRow.GetTokenCell(nTextFlag ) : null;
 			// the 'check-level' cell is token ?! may be it's not
-			bool bConflictedPath = (pTestCell == Conflict);
+			bool bConflictedPath = (pTestCell == pConflictCell);
 
 			// current test cell 
 			DfaCell pCell = null;
@@ -958,20 +958,20 @@ namespace Oblelin.Parser
 							// check for keyword
 							if (pCell != null && !m_pLexer.IsKeywordTokenBased(pCell) || bText)
 							{
-								bool bCanterminate = CalculateValidTokenCellSequence(pStack, pRow);
+								bool bCanTerminate = CalculateValidTokenCellSequence(pStack, pRow);
 							
-								if (!bCanterminate)
+								if (!bCanTerminate)
 								{
 									//
 									// if token is not verified search for incomplete TextToken
 									//
 									if (bText)
 									{
-										bCanterminate = SearchForTextTokens(pStack, pRow);
+										bCanTerminate = SearchForTextTokens(pStack, pRow);
 									}
 								}
 				
-								if (bCanterminate)
+								if (bCanTerminate)
 								{
 									// sequence of tokens is verified
 									bRetVal = true;
