@@ -542,7 +542,7 @@ namespace Oblelin.Parser
 			{
 				PStack pTmpStack = new PStack();
 				pTmpStack.Copy(pStack);
-				if (true == Recover(pTmpStack, nStartOffs, io))
+				if (Recover(pTmpStack, nStartOffs, io))
 					break;	// exit if found someone
 
 				nStartOffs = io.nValue + 1;
