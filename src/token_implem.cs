@@ -148,7 +148,7 @@ namespace Oblelin.Parser
 		internal static Token CreateUninitialized(int[] pStream,int nStartPos)
 		{	// Determine type and create token of this type
 			Token  tok = null;
-			int nTypeImage = (int)pStream[nStartPos];
+			int nTypeImage = pStream[nStartPos];
 			switch(nTypeImage)
 			{
 				case NULL_TOKEN_IMAGE:	    tok = null; break;
@@ -305,7 +305,7 @@ namespace Oblelin.Parser
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{
 			IsKeyword = (pStream[nStartPos+1]==0) ? false : true; // keyword flag
-			int nCh  = (int)pStream[nStartPos+2];                 // get int
+			int nCh  = pStream[nStartPos+2];                 // get int
 			SetChar(Convert.ToChar(nCh));                            // Set the char
 			return 3;
 		}
@@ -428,11 +428,11 @@ namespace Oblelin.Parser
 			IsKeyword = (pStream[nStartPos + 1]==0) ? false : true; // keyword flag
 			
 			// Get Lo char
-			int n  = (int)(pStream[nStartPos + 2]);
+			int n  = pStream[nStartPos + 2];
 			SetLoChar(Convert.ToChar(n));
 			
 			// Get Hi char
-			int n1 = (int)(pStream[nStartPos + 3]);
+			int n1 = pStream[nStartPos + 3];
 			SetHiChar(Convert.ToChar(n1));
 			
 			return 4;
@@ -544,10 +544,10 @@ namespace Oblelin.Parser
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{	// Implemented as override in LoopToken, CharToken
 			IsKeyword = (pStream[nStartPos + 1]==0) ? false : true; // keyword flag
-			int  n = (int)(pStream[nStartPos + 2]);
+			int  n = pStream[nStartPos + 2];
 			SetLoCycleCounter(n);
 
-			int  n1 = (int)(pStream[nStartPos + 3]);
+			int  n1 = pStream[nStartPos + 3];
 			SetHiCycleCounter(n1);
 			
 			return 4;
@@ -598,7 +598,7 @@ namespace Oblelin.Parser
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{	// load self 
 			IsKeyword = (pStream[nStartPos + 1]==0) ? false : true; // keyword flag
-			int nCounter = (int)(pStream[nStartPos + 2]);       // inner token count
+			int nCounter = pStream[nStartPos + 2];       // inner token count
 			
 			// Reserve place in the token vector
 			m_arr.Clear();
@@ -647,7 +647,7 @@ namespace Oblelin.Parser
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{	// load self
 			this.IsKeyword = (pStream[nStartPos + 1]==0) ? false : true; // keyword flag
-			int nCounter = (int)(pStream[nStartPos + 2]);       // inner token count
+			int nCounter = pStream[nStartPos + 2];       // inner token count
 			// Reserve place for all inner tokens
 			m_arr.Clear();
 			for(int  i=0;i<nCounter;i++)
@@ -735,7 +735,7 @@ namespace Oblelin.Parser
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{	// load self 
 			IsKeyword = (pStream[nStartPos + 1]==0) ? false : true; // keyword flag
-			int nCounter = (int)(pStream[nStartPos + 2]);       // inner token count
+			int nCounter = pStream[nStartPos + 2];       // inner token count
 			// Reserve places for inner tokens
 			m_arr.Clear();
 			for(int i=0;i<nCounter;i++)
@@ -884,7 +884,7 @@ namespace Oblelin.Parser
 		{	// Creates a string from 
 			int nLocalPos = 0;
 			IsKeyword = (pStream[nStartPos+1]==0) ? false : true; // keyword flag
-			int nStrLength = (int)(pStream[nStartPos + 2]);       // string length
+			int nStrLength = pStream[nStartPos + 2];       // string length
 			
 			StringBuilder sbStr = new StringBuilder();
 			sbStr.Length = nStrLength;
