@@ -1,6 +1,6 @@
 namespace Oblelin.Parser
 {
-	#region Extension classes (StackData, DfaInfo, DfaInfoArray, StateInfo, StateInfoStack)
+	#region Extension classes (StackData)
 	///<summary>Aggregator of state automaton</summary>
 	public class StackData
 	{

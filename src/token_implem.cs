@@ -192,7 +192,7 @@ namespace Oblelin.Parser
 
 	#endregion
 
-	#region ArrayToke
+	#region ArrayToken
 	/// <summary> 
 	/// Abstract token aggregator for token groups
 	/// </summary>
@@ -353,7 +353,7 @@ namespace Oblelin.Parser
   };  // class AnyCharToken
 #endregion
 
-	#region CharShortRangeToken
+	#region CharRangeToken
 	internal class CharRangeToken : Token
 	{
 		/// <summary>
@@ -438,7 +438,7 @@ namespace Oblelin.Parser
 			return 4;
         }
 		#endregion
-	};	// class CharShortRangeToken
+	};	// class CharRangeToken
 #endregion
 
 	#region LoopToken
@@ -981,7 +981,7 @@ namespace Oblelin.Parser
 		}
 		#endregion
 
-		#region interference for Token creation: Init & GetTypeImage()
+		#region interface for Token creation: Init & GetTypeImage()
 		public override int Init(int[] pStream,int nStartPos)
 		{   // This is virtual method of the Token class that is overriden by ArrayToken child class
 			return InitLocalData(pStream,nStartPos);
