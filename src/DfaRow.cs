@@ -111,12 +111,12 @@ namespace Oblelin.Parser
 		public int Init(int[] pStream,int nStartPos)		
 		{
 			int nLocalPos = 0;
-			int nRowSize = pStream[nStartPos+(nLocalPos++)];   // not needed
+			++nLocalPos;     // row size, not needed
 			m_nActiveTokenSetCount = pStream[nStartPos+(nLocalPos++)];
 			m_nGrammarTokenCount = pStream[nStartPos+(nLocalPos++)];
 			m_nRuleCount = pStream[nStartPos+(nLocalPos++)];
 			++nLocalPos;     // reserved integer
-			int nIsCalculatingRow = pStream[nStartPos+(nLocalPos++)];  // not needed, load is occured after dfa calc...
+			++nLocalPos;     // 'is calculating' flag, not needed, load is occured after dfa calc...
 
 			int nCellCount = m_nActiveTokenSetCount + m_nRuleCount;
 			m_pCells = (nCellCount>0) ? new DfaCell[nCellCount] : null;	// Create DfaCell array
