@@ -502,11 +502,11 @@ namespace Oblelin.Parser
 		#region Base class methods
 		public override bool Parse()
 		{	
-			int nOffs = 0;
+			int nCycleCount = 0;
 			Reset();    // reset token size
 			
 			// Token cycle
-			for(; nOffs < GetHiCycleCounter(); ++nOffs)
+			for(; nCycleCount < GetHiCycleCounter(); ++nCycleCount)
 			{	// Parse throughout the delimitter counter
 				if(!m_tok.SetTextStartOffs(GetTextStartOffs() + Size) || !m_tok.Parse() || m_tok.Size<=0)
 				{   // Break if error in cycled token
@@ -515,7 +515,7 @@ namespace Oblelin.Parser
 				Size += m_tok.Size;     // Increase token length
 			}
 			
-			bool bRet = (nOffs >= GetLoCycleCounter());
+			bool bRet = (nCycleCount >= GetLoCycleCounter());
 			if(!bRet)
 			{   // No sure, there is no loop
 				Size = 0;               // No match if there's no loop satisfaction
