@@ -305,8 +305,7 @@ namespace Oblelin.Parser
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{
 			IsKeyword = (pStream[nStartPos+1]==0) ? false : true; // keyword flag
-			int nCh  = pStream[nStartPos+2];                 // get int
-			SetChar(Convert.ToChar(nCh));                            // Set the char
+			SetChar(Convert.ToChar(pStream[nStartPos+2]));           // Set the char
 			return 3;
 		}
 		#endregion
@@ -428,12 +427,10 @@ namespace Oblelin.Parser
 			IsKeyword = (pStream[nStartPos + 1]==0) ? false : true; // keyword flag
 			
 			// Get Lo char
-			int n  = pStream[nStartPos + 2];
-			SetLoChar(Convert.ToChar(n));
+			SetLoChar(Convert.ToChar(pStream[nStartPos + 2]));
 			
 			// Get Hi char
-			int n1 = pStream[nStartPos + 3];
-			SetHiChar(Convert.ToChar(n1));
+			SetHiChar(Convert.ToChar(pStream[nStartPos + 3]));
 			
 			return 4;
         }
@@ -544,11 +541,9 @@ namespace Oblelin.Parser
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{	// Implemented as override in LoopToken, CharToken
 			IsKeyword = (pStream[nStartPos + 1]==0) ? false : true; // keyword flag
-			int  n = pStream[nStartPos + 2];
-			SetLoCycleCounter(n);
+			SetLoCycleCounter(pStream[nStartPos + 2]);
 
-			int  n1 = pStream[nStartPos + 3];
-			SetHiCycleCounter(n1);
+			SetHiCycleCounter(pStream[nStartPos + 3]);
 			
 			return 4;
 		}
@@ -882,7 +877,6 @@ namespace Oblelin.Parser
 
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{	// Creates a string from 
-			int nLocalPos = 0;
 			IsKeyword = (pStream[nStartPos+1]==0) ? false : true; // keyword flag
 			int nStrLength = pStream[nStartPos + 2];       // string length
 			
@@ -890,12 +884,10 @@ namespace Oblelin.Parser
 			sbStr.Length = nStrLength;
 			for (int i=0;i<nStrLength;++i)
 			{	// Init variable-string 
-				int n = pStream[nStartPos + 3 + i];
-				sbStr[i] = Convert.ToChar(n);
+				sbStr[i] = Convert.ToChar(pStream[nStartPos + 3 + i]);
 			}
 			SetString(sbStr.ToString());                                    // Create a string from pStream
-			nLocalPos = m_nStrSize + 3;
-			return nLocalPos;
+			return m_nStrSize + 3;
         }
 		#endregion
 	};	// StringToken
