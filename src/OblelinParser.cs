@@ -535,20 +535,20 @@ namespace Oblelin.Parser
 
 		private int Recover(PStack pStack, int nStartOffs)
 		{
-			ParserBase.IntWrapper io = new ParserBase.IntWrapper();
-			io.nValue = m_pLexer.GetTextLength() + 1;
+			ParserBase.IntWrapper syncTokenOffs = new ParserBase.IntWrapper();
+			syncTokenOffs.nValue = m_pLexer.GetTextLength() + 1;
 
 			while (nStartOffs < m_pLexer.GetTextLength())
 			{
 				PStack pTmpStack = new PStack();
 				pTmpStack.Copy(pStack);
-				if (Recover(pTmpStack, nStartOffs, io))
+				if (Recover(pTmpStack, nStartOffs, syncTokenOffs))
 					break;	// exit if found someone
 
-				nStartOffs = io.nValue + 1;
+				nStartOffs = syncTokenOffs.nValue + 1;
 			}
 
-			return io.nValue;
+			return syncTokenOffs.nValue;
 		}
 
 		// recovers stream position after error - trying to find proper sync token
