@@ -1007,7 +1007,7 @@ namespace Oblelin.Parser
 					} // if token
 					else
 					{
-						if (bConflictedPath == false &&
+						if (!bConflictedPath &&
 							m_bCanRecoverFromErrors && 
 							CalculateRecoverParams(pStack, ei))
 							bErrorTokenIsFound = true;
