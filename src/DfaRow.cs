@@ -90,8 +90,7 @@ namespace Oblelin.Parser
 				for(int i=0;i<GetActiveTokenSetCount();i++)
 				{	// Look through dfa_row
 					DfaCell pCell1 = GetAt(i);
-					int nTI = pCell1.GetTokenIndex();
-					if(nTI==nTokenIndex)
+					if(pCell1.GetTokenIndex()==nTokenIndex)
 					{	// Get it !
 						pCell = pCell1;
 						break;
