@@ -655,7 +655,7 @@ namespace Oblelin.Parser
 
 	#region  OrTokenExt
 	internal class OrTokenExt : OrToken
-	{	// Gridgment. It is reasonable to generate only the bytecode marker '[|<>..|]'								
+	{	// It is reasonable to generate only the bytecode marker '[|<>..|]'								
 		// It is the same as a grouped alternative, but gives better speed of query coding.
 		// In general, this is kind of advancing means for the speed and laconicity.
 		
@@ -921,7 +921,7 @@ namespace Oblelin.Parser
 		#endregion		
 		
 		public override void SetString(string sString)
-		{	// sets di into the memory table
+		{	// sets the string and its upper case copy
 			base.SetString(sString);
 			m_sUpCaseStr = sString.ToUpper();
 		}
