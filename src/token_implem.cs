@@ -304,7 +304,7 @@ namespace Oblelin.Parser
 
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{
-			IsKeyword = (pStream[nStartPos+1]==0) ? false : true; // keyword flag
+			IsKeyword = pStream[nStartPos+1]!=0; // keyword flag
 			SetChar(Convert.ToChar(pStream[nStartPos+2]));           // Set the char
 			return 3;
 		}
@@ -345,7 +345,7 @@ namespace Oblelin.Parser
 
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{	
-			IsKeyword = (pStream[nStartPos + 1]==0) ? false : true; // keyword flag
+			IsKeyword = pStream[nStartPos + 1]!=0; // keyword flag
 			return 2;
 		}
     #endregion
@@ -424,7 +424,7 @@ namespace Oblelin.Parser
 
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{   
-			IsKeyword = (pStream[nStartPos + 1]==0) ? false : true; // keyword flag
+			IsKeyword = pStream[nStartPos + 1]!=0; // keyword flag
 			
 			// Get Lo char
 			SetLoChar(Convert.ToChar(pStream[nStartPos + 2]));
@@ -540,7 +540,7 @@ namespace Oblelin.Parser
 
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{	// Implemented as override in LoopToken, CharToken
-			IsKeyword = (pStream[nStartPos + 1]==0) ? false : true; // keyword flag
+			IsKeyword = pStream[nStartPos + 1]!=0; // keyword flag
 			SetLoCycleCounter(pStream[nStartPos + 2]);
 
 			SetHiCycleCounter(pStream[nStartPos + 3]);
@@ -592,7 +592,7 @@ namespace Oblelin.Parser
 
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{	// load self 
-			IsKeyword = (pStream[nStartPos + 1]==0) ? false : true; // keyword flag
+			IsKeyword = pStream[nStartPos + 1]!=0; // keyword flag
 			int nCounter = pStream[nStartPos + 2];       // inner token count
 			
 			// Reserve place in the token vector
@@ -641,7 +641,7 @@ namespace Oblelin.Parser
 
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{	// load self
-			this.IsKeyword = (pStream[nStartPos + 1]==0) ? false : true; // keyword flag
+			this.IsKeyword = pStream[nStartPos + 1]!=0; // keyword flag
 			int nCounter = pStream[nStartPos + 2];       // inner token count
 			// Reserve place for all inner tokens
 			m_arr.Clear();
@@ -729,7 +729,7 @@ namespace Oblelin.Parser
 
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{	// load self 
-			IsKeyword = (pStream[nStartPos + 1]==0) ? false : true; // keyword flag
+			IsKeyword = pStream[nStartPos + 1]!=0; // keyword flag
 			int nCounter = pStream[nStartPos + 2];       // inner token count
 			// Reserve places for inner tokens
 			m_arr.Clear();
@@ -737,7 +737,7 @@ namespace Oblelin.Parser
 				m_arr.Add(null);
 
 			// Init here the new properties:
-			m_bNotMode = (pStream[nStartPos + 3]==1) ? true : false;
+			m_bNotMode = pStream[nStartPos + 3]==1;
 			
 			return 4;
         }
@@ -877,7 +877,7 @@ namespace Oblelin.Parser
 
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{	// Creates a string from 
-			IsKeyword = (pStream[nStartPos+1]==0) ? false : true; // keyword flag
+			IsKeyword = pStream[nStartPos+1]!=0; // keyword flag
 			int nStrLength = pStream[nStartPos + 2];       // string length
 			
 			StringBuilder sbStr = new StringBuilder();
