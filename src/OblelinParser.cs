@@ -535,7 +535,7 @@ namespace Oblelin.Parser
 
 		private int Recover(PStack pStack, int nStartOffs)
 		{
-			ParserBase.IntWrapper syncTokenOffs = new ParserBase.IntWrapper();
+			IntWrapper syncTokenOffs = new IntWrapper();
 			syncTokenOffs.nValue = m_pLexer.GetTextLength() + 1;
 
 			while (nStartOffs < m_pLexer.GetTextLength())
@@ -552,7 +552,7 @@ namespace Oblelin.Parser
 		}
 
 		// recovers stream position after error - trying to find proper sync token
-		private bool Recover(PStack pStack, int nStartOffs, ParserBase.IntWrapper syncTokenOffs)
+		private bool Recover(PStack pStack, int nStartOffs, IntWrapper syncTokenOffs)
 		{
 			bool bRetVal = false;
 			bool bSearchTokens = true;
@@ -656,7 +656,7 @@ namespace Oblelin.Parser
 					bRetVal = true;
 					return bRetVal;
 				}
-			} while (nRetry <= ParserBase.RECOVERY_VALID_TOKENS_COUNT);
+			} while (nRetry <= RECOVERY_VALID_TOKENS_COUNT);
 			// this ends the possibility of 'validation' of
 			// sequence of tokens found ONLY on 1st level in DFA!
 			// when lookahead is multiple-token

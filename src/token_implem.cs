@@ -641,7 +641,7 @@ namespace Oblelin.Parser
 
 		protected override int InitLocalData(int[] pStream,int nStartPos)
 		{	// load self
-			this.IsKeyword = pStream[nStartPos + 1]!=0; // keyword flag
+			IsKeyword = pStream[nStartPos + 1]!=0; // keyword flag
 			int nCounter = pStream[nStartPos + 2];       // inner token count
 			// Reserve place for all inner tokens
 			m_arr.Clear();
@@ -688,7 +688,7 @@ namespace Oblelin.Parser
 			
 			if( GetTextStartOffs()< GetTextLength() )
 			{
-				if(this.m_bNotMode)
+				if(m_bNotMode)
 				{	// NOT mode (reverse), first try to find som match
 					for(int i=0;i<m_arr.Count;i++)
 					{	// Parse through all inner tokens
