@@ -464,9 +464,9 @@ namespace Oblelin.Parser
 		}
 
 		// calculates recover parameters based on available error tokens and
-		//	#1.01 factor of lexer position - offset of token; length is calculated based
+		//	1. factor of lexer position - offset of token; length is calculated based
 		//	on offset of error token on top of the stack
-		//	#1.02 # of items from top of the stack for current error token
+		//	2. # of items from top of the stack for current error token
 		private bool CalculateRecoverParams(PStack pStack, TErrorInfo ei)
 		{
 			bool bRetVal = false;
