@@ -336,7 +336,7 @@ namespace Oblelin.Parser
 					// now call the handler of the parser - give it the production index
 					m_pActiveStack = pStack;
 					m_nActiveProductionLength = ri.nProductionLength;
-					StackData pMemVar = OnReduce(ri.nProductionIndex);
+					StackData pData = OnReduce(ri.nProductionIndex);
 					m_nActiveProductionLength = 0;
 					m_pActiveStack = null;
 
@@ -353,7 +353,7 @@ namespace Oblelin.Parser
 					ProcessReduce(pStack, pCell);
 					
 					// save the value ref
-					pStack.Top().pData = pMemVar;
+					pStack.Top().pData = pData;
 				}
 				else if (pCell.GetAction() == DfaCell.ACTION.Shift)
 				{
